@@ -422,6 +422,7 @@ namespace RenriVel
                     writer.WriteStartElement(infoWriter.NAME);
                     writer.WriteAttributeString("memberType", infoWriter.MEMBER_TYPE.ToString());
                     writer.WriteAttributeString("typeFullName", memberValueType.FullName);
+                    writer.WriteAttributeString("canWrite", Convert.ToString(infoWriter.CAN_WRITE));
 
                     if (memberValueType.IsArray)
                     {
@@ -660,6 +661,10 @@ namespace RenriVel
             else
             {
                 Array array = Array.CreateInstance(elementType, arraySize);
+                if (intermediateReader.IsEmptyElement)
+                {
+                    return array;
+                }
                 int i = 0;
                 intermediateReader.Read();
                 string childName = m_dataTypeUtils.GetDisplayString(elementType)
@@ -687,9 +692,9 @@ namespace RenriVel
                             if (value != null)
                             {
                                 array.SetValue(value, i);
-                                i++;
                             }
                         }
+                        i++;
                     }
                 }
                 return array;
@@ -699,7 +704,7 @@ namespace RenriVel
         static object X_readList(AssemblyLoader loader, XmlReader intermediateReader, Type memberType)
         {
             string typeFullName = intermediateReader.GetAttribute("typeFullName");
-            if ("true".Equals(intermediateReader.GetAttribute("isGeneric")))
+            if (Convert.ToBoolean(intermediateReader.GetAttribute("isGeneric")))
             {
                 Type elementType = loader.LocateType(intermediateReader.GetAttribute("elementType"));
                 Type genericDefinition = typeof(System.Collections.Generic.List<>);

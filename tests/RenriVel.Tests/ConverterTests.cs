@@ -114,6 +114,26 @@ namespace RenriVel.Tests
         }
 
         [Fact]
+        public void IntermediateToBinary_KeepsEveryMemberInPlace()
+        {
+            string intermediate = SerialisationConverter.XmlToIntermediate(
+                Location, typeof(Sample).FullName, Xml(Filled()));
+
+            byte[] bytes = SerialisationConverter.IntermediateToBinary(Location, intermediate);
+
+            Assert.Equal(intermediate, SerialisationConverter.BinaryToIntermediate(Location, bytes));
+        }
+
+        [Fact]
+        public void IntermediateToXml_KeepsEveryMemberInPlace()
+        {
+            string xml = Xml(Filled());
+            string intermediate = SerialisationConverter.XmlToIntermediate(Location, typeof(Sample).FullName, xml);
+
+            Assert.Equal(xml, SerialisationConverter.IntermediateToXml(Location, intermediate));
+        }
+
+        [Fact]
         public void AssemblyPaths_SkipMissingPathUnlessNoneLoads()
         {
             string missing = Path.Combine(Path.GetTempPath(), "no-such-assembly.dll");
