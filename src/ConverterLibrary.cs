@@ -6,6 +6,7 @@ using System.Text;
 using System.IO;
 using System.Xml;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml.Serialization;
 
@@ -146,6 +147,22 @@ namespace RenriVel
             return Type.GetType(typeFullName);
         }
 
+        public bool HoldsType(Type type)
+        {
+            if (type.HasElementType)
+            {
+                return HoldsType(type.GetElementType());
+            }
+            foreach (Type argument in type.GetGenericArguments())
+            {
+                if (!HoldsType(argument))
+                {
+                    return false;
+                }
+            }
+            return type.Assembly == typeof(object).Assembly || m_assemblyList.Contains(type.Assembly);
+        }
+
         List<Assembly> LoadAssemblys(string assemblyPaths)
         {
             List<string> exceptions = new List<string>();
@@ -209,6 +226,26 @@ namespace RenriVel
                 }
             }
             return null;
+        }
+    }
+
+    class LoadedTypesBinder : SerializationBinder
+    {
+        AssemblyLoader m_loader;
+
+        public LoadedTypesBinder(AssemblyLoader loader)
+        {
+            m_loader = loader;
+        }
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type type = Type.GetType(typeName + ", " + assemblyName, true);
+            if (!m_loader.HoldsType(type))
+            {
+                throw new SerializationException(type.FullName + " is not held by the given assemblies");
+            }
+            return type;
         }
     }
 
@@ -337,6 +374,7 @@ namespace RenriVel
         {
             AssemblyLoader loader = new AssemblyLoader(assemblyPaths);
             BinaryFormatter bf = new BinaryFormatter();
+            bf.Binder = new LoadedTypesBinder(loader);
             Stream memoryStream = new MemoryStream(binaryObject);
             object instance = bf.Deserialize(memoryStream);
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml.Linq;
 using System.Xml.Serialization;
@@ -98,6 +99,8 @@ namespace RenriVel.Tests
             Assert.Equal("3", instance.Element("Size").Value);
             Assert.Equal(new[] { "red", "blue", "green" },
                 instance.Element("Tags").Elements("string").Select(e => e.Value));
+            Assert.Throws<SerializationException>(() => SerialisationConverter.BinaryToIntermediate(
+                typeof(SerialisationConverter).Assembly.Location, stream.ToArray()));
         }
 
         [Fact]
