@@ -440,7 +440,7 @@ namespace RenriVel
 
         static void X_writeObjectType(XmlWriter writer, object instance, Type t)
         {
-            MemberInfo[] memberInfos = t.GetMembers();
+            MemberInfo[] memberInfos = t.GetMembers(BindingFlags.Public | BindingFlags.Instance);
 
             foreach (MemberInfo info in memberInfos)
             {

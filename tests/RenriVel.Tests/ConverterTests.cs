@@ -26,6 +26,7 @@ namespace RenriVel.Tests
     [Serializable]
     public class Sample
     {
+        public const int Version = 2;
         public bool Flag { get; set; }
         public List<string> Tags = new List<string>();
         public List<Point> Points = new List<Point>();
