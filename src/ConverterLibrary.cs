@@ -660,6 +660,10 @@ namespace RenriVel
                                 info.SetValue(instance, value, null);
                             }
                         }
+                        else
+                        {
+                            membersReader.ReadSubtree().Close();
+                        }
                     }
                 }
             }

@@ -28,6 +28,7 @@ namespace RenriVel.Tests
     {
         public const int Version = 2;
         public bool Flag { get; set; }
+        public Point Corner { get; } = new Point { X = 8 };
         public List<string> Tags = new List<string>();
         public List<Point> Points = new List<Point>();
         public int[] Counts = new int[0];
