@@ -35,7 +35,8 @@ namespace RenriVel
         {
             get
             {
-                return m.MemberType == MemberTypes.Property
+                return (m.MemberType == MemberTypes.Property
+                    && ((PropertyInfo)m).GetIndexParameters().Length == 0)
                     || m.MemberType == MemberTypes.Field;
             }
         }

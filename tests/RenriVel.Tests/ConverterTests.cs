@@ -35,6 +35,7 @@ namespace RenriVel.Tests
         public Point[] PointArr;
         public string Name = "unnamed";
         public int Size = 7;
+        public string this[int index] { get { return Tags[index]; } }
     }
 
     public class ConverterTests
