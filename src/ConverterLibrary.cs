@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.IO;
@@ -288,7 +289,7 @@ namespace RenriVel
                     }
                     else
                     {
-                        return Convert.ChangeType(value, t);
+                        return Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
                     }
                 }
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -35,6 +36,7 @@ namespace RenriVel.Tests
         public Point[] PointArr;
         public string Name = "unnamed";
         public int Size = 7;
+        public double Ratio = 0.5;
         public string this[int index] { get { return Tags[index]; } }
     }
 
@@ -124,10 +126,21 @@ namespace RenriVel.Tests
         {
             string intermediate = SerialisationConverter.XmlToIntermediate(
                 Location, typeof(Sample).FullName, Xml(Filled()));
+            CultureInfo decimalComma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            decimalComma.NumberFormat.NumberDecimalSeparator = ",";
+            decimalComma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo before = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = decimalComma;
+            try
+            {
+                byte[] bytes = SerialisationConverter.IntermediateToBinary(Location, intermediate);
 
-            byte[] bytes = SerialisationConverter.IntermediateToBinary(Location, intermediate);
-
-            Assert.Equal(intermediate, SerialisationConverter.BinaryToIntermediate(Location, bytes));
+                Assert.Equal(intermediate, SerialisationConverter.BinaryToIntermediate(Location, bytes));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = before;
+            }
         }
 
         [Fact]
