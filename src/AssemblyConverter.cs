@@ -102,32 +102,37 @@ namespace RenriVel
                 object value = infoWriter.GetValue(instance);
 
                 writer.WriteStartElement(infoWriter.MEMBER_TYPE.ToString());
-                writer.WriteAttributeString("name", infoWriter.NAME);
-                writer.WriteAttributeString("type", memberValueType.FullName);
-                writer.WriteAttributeString("isPublic", Convert.ToString(infoWriter.IS_PUBLIC));
-                writer.WriteAttributeString("canWrite", Convert.ToString(infoWriter.CAN_WRITE));
+                try
+                {
+                    writer.WriteAttributeString("name", infoWriter.NAME);
+                    writer.WriteAttributeString("type", memberValueType.FullName);
+                    writer.WriteAttributeString("isPublic", Convert.ToString(infoWriter.IS_PUBLIC));
+                    writer.WriteAttributeString("canWrite", Convert.ToString(infoWriter.CAN_WRITE));
 
-                if (memberValueType.IsArray)
-                {
-                    writer.WriteAttributeString("isArray", "true");
-                    X_writeArray(writer, memberValueType, (Array)value);
-                }
-                else if (memberValueType.GetInterface(typeof(IList).FullName) != null)
-                {
-                    writer.WriteAttributeString("isList", "true");
-                    X_writeList(writer, memberValueType, (IList)value);
-                }
-                else
-                {
-                    if (value is char)
+                    if (memberValueType.IsArray)
                     {
-                        value = Convert.ToInt32((char)value);
+                        writer.WriteAttributeString("isArray", "true");
+                        X_writeArray(writer, memberValueType, (Array)value);
                     }
-                    string foo = Convert.ToString(value);
-                    writer.WriteAttributeString("value", foo);
+                    else if (memberValueType.GetInterface(typeof(IList).FullName) != null)
+                    {
+                        writer.WriteAttributeString("isList", "true");
+                        X_writeList(writer, memberValueType, (IList)value);
+                    }
+                    else
+                    {
+                        if (value is char)
+                        {
+                            value = Convert.ToInt32((char)value);
+                        }
+                        string foo = Convert.ToString(value);
+                        writer.WriteAttributeString("value", foo);
+                    }
                 }
-
-                writer.WriteEndElement();
+                finally
+                {
+                    writer.WriteEndElement();
+                }
             }
         }
 
@@ -156,7 +161,7 @@ namespace RenriVel
             {
                 writer.WriteAttributeString("isGeneric", "false");
             }
-            else if (type.Namespace.Equals("System.Collections.Generic"))
+            else if ("System.Collections.Generic".Equals(type.Namespace))
             {
                 writer.WriteAttributeString("isGeneric", "true");
                 Type elementType = type.GetGenericArguments()[0];

@@ -9,8 +9,22 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using Xunit;
 
+public class LooseList : List<int> { }
+
 namespace RenriVel.Tests
 {
+    public class Untitled
+    {
+        public string Title;
+        public override string ToString() { return Title.Trim(); }
+    }
+
+    public class Shelf
+    {
+        public LooseList Books = new LooseList();
+        public Untitled Label = new Untitled();
+    }
+
     // Declared before Sample, so that ConvertAssembly meets it first.
     public class Throwing
     {
@@ -82,12 +96,17 @@ namespace RenriVel.Tests
         }
 
         [Fact]
-        public void ConvertAssembly_WritesExceptionForThrowingConstructorAndGoesOn()
+        public void ConvertAssembly_WritesExceptionInPlaceAndGoesOn()
         {
-            XElement throwing = Types(AssemblyConverter.ConvertAssembly(Location))["Throwing"];
+            Dictionary<string, XElement> types = Types(AssemblyConverter.ConvertAssembly(Location));
+            XElement throwing = types["Throwing"];
+            XElement shelf = types["Shelf"];
 
             Assert.NotNull(throwing.Element("exception"));
             Assert.Contains(throwing.ElementsAfterSelf("type"), t => t.Elements("Field").Any());
+            // A list type without a namespace is described; Label's ToString throws inside its element.
+            Assert.Equal(new[] { "Books", "Label" }, shelf.Elements("Field").Select(f => f.Attribute("name").Value));
+            Assert.NotNull(shelf.Element("exception"));
         }
 
         [Fact]
