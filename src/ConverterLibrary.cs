@@ -287,6 +287,14 @@ namespace RenriVel
                     {
                         return Convert.ChangeType(Convert.ToInt32(value), t);
                     }
+                    else if (t == typeof(double))
+                    {
+                        return XmlConvert.ToDouble(value);
+                    }
+                    else if (t == typeof(float))
+                    {
+                        return XmlConvert.ToSingle(value);
+                    }
                     else
                     {
                         return Convert.ChangeType(value, t, CultureInfo.InvariantCulture);

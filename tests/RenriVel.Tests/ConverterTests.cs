@@ -50,7 +50,8 @@ namespace RenriVel.Tests
         public Point[] PointArr;
         public string Name = "unnamed";
         public int Size = 7;
-        public double Ratio = 0.5;
+        public double[] Ratios = { 0.5, double.PositiveInfinity };
+        public float[] Floors = { float.NegativeInfinity };
         public string this[int index] { get { return Tags[index]; } }
     }
 
