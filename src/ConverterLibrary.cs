@@ -295,6 +295,10 @@ namespace RenriVel
                     {
                         return XmlConvert.ToSingle(value);
                     }
+                    else if (t == typeof(DateTime))
+                    {
+                        return XmlConvert.ToDateTime(value, XmlDateTimeSerializationMode.RoundtripKind);
+                    }
                     else
                     {
                         return Convert.ChangeType(value, t, CultureInfo.InvariantCulture);

@@ -52,6 +52,7 @@ namespace RenriVel.Tests
         public int Size = 7;
         public double[] Ratios = { 0.5, double.PositiveInfinity };
         public float[] Floors = { float.NegativeInfinity };
+        public DateTime Stamp;
         public string this[int index] { get { return Tags[index]; } }
     }
 
@@ -69,6 +70,7 @@ namespace RenriVel.Tests
                 PointArr = new[] { new Point { X = 3, Y = 3 }, null, new Point { X = 4, Y = 4 } },
                 Name = "pie",
                 Size = 3,
+                Stamp = new DateTime(2026, 12, 14, 5, 6, 7, DateTimeKind.Utc),
             };
         }
 
