@@ -35,7 +35,7 @@ namespace RenriVel
         static void X_writeAssembly(XmlWriter writer, Assembly assembly)
         {
             writer.WriteStartElement("assembly");
-            writer.WriteAttributeString("name", Convert.ToString(assembly.FullName));
+            writer.WriteAttributeString("name", assembly.FullName);
             try
             {
                 foreach (Type type in assembly.GetTypes())
@@ -125,8 +125,7 @@ namespace RenriVel
                         {
                             value = Convert.ToInt32((char)value);
                         }
-                        string foo = Convert.ToString(value);
-                        writer.WriteAttributeString("value", foo);
+                        writer.WriteAttributeString("value", Convert.ToString(value));
                     }
                 }
                 finally
