@@ -772,13 +772,13 @@ namespace RenriVel
                 {
                     childName = m_dataTypeUtils.GetDisplayString(elementType);
                 }
-                X_writeCollectionValue(loader, intermediateReader, new GenericCollectionValueTypeResolver(elementType), list, childName);
+                X_readCollectionValue(loader, intermediateReader, new GenericCollectionValueTypeResolver(elementType), list, childName);
                 return list;
             }
             else
             {
                 IList list = (IList)Activator.CreateInstance(memberType);
-                X_writeCollectionValue(loader, intermediateReader, new UntypedCollectionValueTypeResolver(loader), list, "anyType");
+                X_readCollectionValue(loader, intermediateReader, new UntypedCollectionValueTypeResolver(loader), list, "anyType");
                 return list;
             }
         }
@@ -830,7 +830,7 @@ namespace RenriVel
             }
         }
 
-        static void X_writeCollectionValue(AssemblyLoader loader, XmlReader intermediateReader,
+        static void X_readCollectionValue(AssemblyLoader loader, XmlReader intermediateReader,
             CollectionValueTypeResolver resolver, IList list, string elementName)
         {
             XmlReader listReader = intermediateReader.ReadSubtree();
