@@ -759,7 +759,6 @@ namespace RenriVel
 
         static object X_readList(AssemblyLoader loader, XmlReader intermediateReader, Type memberType)
         {
-            string typeFullName = intermediateReader.GetAttribute("typeFullName");
             if (Convert.ToBoolean(intermediateReader.GetAttribute("isGeneric")))
             {
                 Type elementType = loader.LocateType(intermediateReader.GetAttribute("elementType"));
