@@ -412,10 +412,10 @@ namespace RenriVel
         {
             AssemblyLoader loader = new AssemblyLoader(assemblyPaths);
             object instance = X_IntermediateToInstance(loader, intermediate);
-            Stream outputStream = new MemoryStream();
+            MemoryStream outputStream = new MemoryStream();
             BinaryFormatter bf = new BinaryFormatter();
             bf.Serialize(outputStream, instance);
-            return ((MemoryStream)outputStream).ToArray();
+            return outputStream.ToArray();
         }
 
         public static string IntermediateToXml(string assemblyPaths,
